@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Markup;
 using System.Windows.Media;
+using Solbevan.Setup;
 
 namespace Solbevan;
 
@@ -37,13 +38,13 @@ internal static class UiText
 
         window.DpiChanged += (sender, args) => Format();
 
-        void Assign() => window.Language = XmlLanguage.GetLanguage(L.Culture);
+        void Assign() => window.Language = XmlLanguage.GetLanguage(Strings.Culture.IetfLanguageTag);
 
         // Carried into the closure rather than stored: this class holds
         // exactly one member.
         Action changed = () =>
         {
-            // L.Changed may be raised off the UI thread, and setting Language requires the
+            // Strings.Changed may be raised off the UI thread, and setting Language requires the
             // dispatcher.
             if (window.Dispatcher.CheckAccess()) Assign();
 
@@ -52,9 +53,9 @@ internal static class UiText
 
         Assign();
 
-        L.Changed += changed;
+        Strings.Changed += changed;
 
         // Unsubscribes so the static event stops holding a reference to a closed window.
-        window.Closed += (sender, args) => L.Changed -= changed;
+        window.Closed += (sender, args) => Strings.Changed -= changed;
     }
 }

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
+using Solbevan.Setup;
 using Size = System.Drawing.Size;
 
 namespace Solbevan;
@@ -163,7 +164,7 @@ internal sealed class WpfWindowShadow : IDisposable
         catch (Exception error) when (error is ArgumentException or ExternalException
             or OutOfMemoryException)
         {
-            AppLog.Warn("ui", $"Settings window shape unavailable: {error.GetType().Name}");
+            SetupLog.Write("ui", $"Settings window shape unavailable: {error.GetType().Name}");
             return;
         }
         // After a successful SetWindowRgn the system owns the region. Only a failed call leaves it

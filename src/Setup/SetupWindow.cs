@@ -82,7 +82,7 @@ namespace Solbevan.Setup {
         private Func<string> _subpageTitle;
         private bool _closed;
         private readonly string _accent = "theme";
-        private readonly UiThemeKind _uiTheme;
+        private readonly UiThemeKind _uiTheme = UiPalette.Current;
         private Button _closeButton;
         private readonly List<Page> _pages = new List<Page>();
         private readonly Button[][] _footerButtons;
@@ -119,7 +119,7 @@ namespace Solbevan.Setup {
             _shortcutOn = !existing.IsInstalled || existing.HasDesktopShortcut;
             Localize(() => {
                 Title = Strings.T(_isUpdate ? "window_title_update" : "window_title");
-                FlowDirection = L.IsRightToLeft ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
+                FlowDirection = Strings.IsRightToLeft ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
             });
             WindowStyle = WindowStyle.None;
             AllowsTransparency = false;
@@ -1665,8 +1665,8 @@ namespace Solbevan.Setup {
         private Button WindowButton(string icon, string labelKey) {
             Button button = SettingsChrome.WindowButton(icon);
             Localize(() => {
-                button.ToolTip = L.T(labelKey);
-                AutomationProperties.SetName(button, L.T(labelKey));
+                button.ToolTip = Strings.T(labelKey);
+                AutomationProperties.SetName(button, Strings.T(labelKey));
             });
             return button;
         }
@@ -1675,7 +1675,7 @@ namespace Solbevan.Setup {
             TextBlock name;
             RadioButton item = SettingsChrome.NavItem(page.Icon, number, "settings-pages", out name);
             Localize(() => {
-                name.Text = L.T(page.TitleKey);
+                name.Text = Strings.T(page.TitleKey);
                 AutomationProperties.SetName(item, name.Text);
             });
             return item;
@@ -1685,7 +1685,7 @@ namespace Solbevan.Setup {
             var crumbs = new List<(string, Action)> { (CrumbRoot(), null) };
             // The page crumb can only be clicked when a subpage is shown on top of it.
             if (_current >= 0)
-                crumbs.Add((L.T(_pages[_current].TitleKey), _subpage != null ? new Action(() => ShowPage(_current, true)) : null));
+                crumbs.Add((Strings.T(_pages[_current].TitleKey), _subpage != null ? new Action(() => ShowPage(_current, true)) : null));
             if (_subpage != null && _subpageTitle != null)
                 crumbs.Add((_subpageTitle(), null));
             SettingsChrome.Breadcrumb(_breadcrumb, crumbs);
@@ -1778,7 +1778,7 @@ namespace Solbevan.Setup {
                         (Stopwatch.GetTimestamp() - requested) * 1000d / Stopwatch.Frequency);
                 if (!frames) {
                     StopFrameMeter();
-                    AppLog.Info("perf", ready);
+                    SetupLog.Write("perf", ready);
                     return;
                 }
                 var rendering = e as RenderingEventArgs;
@@ -1794,13 +1794,13 @@ namespace Solbevan.Setup {
                 StopFrameMeter();
                 int count = times.Count - 1;
                 if (count < 1 || span <= 0) {
-                    AppLog.Info("perf", ready);
+                    SetupLog.Write("perf", ready);
                     return;
                 }
                 double longest = 0;
                 for (int i = 1; i < times.Count; i++)
                     longest = Math.Max(longest, (times[i] - times[i - 1]).TotalMilliseconds);
-                AppLog.Info("perf", ready + string.Format(CultureInfo.InvariantCulture,
+                SetupLog.Write("perf", ready + string.Format(CultureInfo.InvariantCulture,
                     "; {0} frames in {1:0} ms ({2:0} fps), longest frame {3:0} ms", count, span, count * 1000 / span, longest));
             };
             _frameMeter = meter;
@@ -1828,7 +1828,7 @@ namespace Solbevan.Setup {
 
         private TextBlock Label(string key, double size = 14, string brush = "Sd.Text", FontWeight? weight = default, double lineHeight = 0) {
             TextBlock text = Text(size, brush, weight, lineHeight);
-            if (!string.IsNullOrEmpty(key)) Localize(() => text.Text = L.T(key));
+            if (!string.IsNullOrEmpty(key)) Localize(() => text.Text = Strings.T(key));
             return text;
         }
 
@@ -1853,8 +1853,8 @@ namespace Solbevan.Setup {
         }
 
         private SettingRow Row(string icon, string titleKey, string descriptionKey, FrameworkElement control, TextBlock description = null, bool divider = true) {
-            return Row(icon, () => L.T(titleKey),
-                descriptionKey == null ? null : new Func<string>(() => L.T(descriptionKey)),
+            return Row(icon, () => Strings.T(titleKey),
+                descriptionKey == null ? null : new Func<string>(() => Strings.T(descriptionKey)),
                 control, description, divider);
         }
 
@@ -1921,7 +1921,7 @@ namespace Solbevan.Setup {
         private CheckBox Switch(bool value, string labelKey) {
             var check = new CheckBox { Style = S("Sd.Switch"), IsChecked = value };
             SwitchMotion.Attach(check);
-            Localize(() => AutomationProperties.SetName(check, L.T(labelKey)));
+            Localize(() => AutomationProperties.SetName(check, Strings.T(labelKey)));
             check.Checked += (_, _) => Changed();
             check.Unchecked += (_, _) => Changed();
             return check;
@@ -1945,13 +1945,13 @@ namespace Solbevan.Setup {
                     button.Content = label;
                 }
             }
-            Localize(() => AutomationProperties.SetName(button, L.T(labelKey)));
+            Localize(() => AutomationProperties.SetName(button, Strings.T(labelKey)));
             return button;
         }
 
         private TextBox Input(string value, string labelKey) {
             var input = new TextBox { Style = S("Sd.TextBox"), Text = value ?? "" };
-            Localize(() => AutomationProperties.SetName(input, L.T(labelKey)));
+            Localize(() => AutomationProperties.SetName(input, Strings.T(labelKey)));
             input.TextChanged += (_, _) => Changed();
             return input;
         }
