@@ -65,6 +65,15 @@ internal static class Location
     public static long FolderBytes(string folder)
     {
         long total = 0;
+        foreach (var file in Files(folder))
+            total += file.Length;
+        return total;
+    }
+
+    /// <summary>The files below the folder; none when it is missing. Parts that can't be read are left out.</summary>
+    public static List<FileInfo> Files(string folder)
+    {
+        var found = new List<FileInfo>();
         var pending = new Stack<DirectoryInfo>();
         pending.Push(new DirectoryInfo(folder));
         while (pending.Count > 0)
@@ -72,10 +81,9 @@ internal static class Location
             var directory = pending.Pop();
             try
             {
-                foreach (var file in directory.EnumerateFiles())
-                    total += file.Length;
+                found.AddRange(directory.GetFiles());
                 // A junction's target belongs elsewhere, and one pointing upwards would loop.
-                foreach (var child in directory.EnumerateDirectories())
+                foreach (var child in directory.GetDirectories())
                 {
                     if ((child.Attributes & FileAttributes.ReparsePoint) == 0)
                         pending.Push(child);
@@ -85,7 +93,7 @@ internal static class Location
             {
             }
         }
-        return total;
+        return found;
     }
 
     /// <summary>

@@ -30,7 +30,7 @@ internal sealed class ProgressEstimator
     public void Snapshot()
     {
         _before.Clear();
-        foreach (var file in Files())
+        foreach (var file in Location.Files(_folder))
             _before[file.FullName] = (file.Length, file.LastWriteTimeUtc);
     }
 
@@ -40,7 +40,7 @@ internal sealed class ProgressEstimator
     public (long Bytes, int Phase) Poll()
     {
         long bytes = 0;
-        foreach (var file in Files())
+        foreach (var file in Location.Files(_folder))
         {
             if (!_before.TryGetValue(file.FullName, out var old) || old.Size != file.Length || old.Written != file.LastWriteTimeUtc)
                 bytes += file.Length;
@@ -71,30 +71,5 @@ internal sealed class ProgressEstimator
         {
         }
         return _phase;
-    }
-
-    /// <summary>The files below the folder; none when it is missing. Parts that can't be read are left out.</summary>
-    private IEnumerable<FileInfo> Files()
-    {
-        var found = new List<FileInfo>();
-        var pending = new Stack<DirectoryInfo>();
-        pending.Push(new DirectoryInfo(_folder));
-        while (pending.Count > 0)
-        {
-            var directory = pending.Pop();
-            try
-            {
-                found.AddRange(directory.GetFiles());
-                foreach (var child in directory.GetDirectories())
-                {
-                    if ((child.Attributes & FileAttributes.ReparsePoint) == 0)
-                        pending.Push(child);
-                }
-            }
-            catch (Exception error) when (error is IOException or UnauthorizedAccessException or SecurityException)
-            {
-            }
-        }
-        return found;
     }
 }
