@@ -22,7 +22,7 @@ internal sealed class WpfWindowShadow : IDisposable
 
     private const int SizeMinimized = 1;
 
-    private const uint SwpNoMove = 0x0004;
+    private const uint SwpNoMove = 0x0002;
 
     private readonly Window _window;
 

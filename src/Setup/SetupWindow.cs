@@ -308,7 +308,7 @@ namespace Solbevan.Setup {
             var estimator = new ProgressEstimator(folder, _payload.Bytes);
             estimator.SetLog(engine.LogPath);
             SetupLog.Write("engine", (_isUpdate ? "update" : "install") + " into " + folder + ": SolbevanEngine.exe " + engine.Arguments());
-            var stop = new CancellationTokenSource();
+            using var stop = new CancellationTokenSource();
             EngineResult result;
             try {
                 // The estimator's snapshot is taken before the engine starts, presumably so that
