@@ -548,10 +548,10 @@ namespace Solbevan.Setup {
             var line = new DockPanel { LastChildFill = true };
             double lineHeight = Math.Round(size * 1.6);
             // Text of 15 and larger gets an 18 px icon. Smaller text gets a 16 px one.
-            double icon16 = size >= 15 ? 18 : 16;
-            var glyph = new LineIcon(icon, icon16, 1.35) {
+            double iconSize = size >= 15 ? 18 : 16;
+            var glyph = new LineIcon(icon, iconSize, 1.35) {
                 VerticalAlignment = VerticalAlignment.Top,
-                Margin = new Thickness(0, (lineHeight - icon16) / 2, 10, 0)
+                Margin = new Thickness(0, (lineHeight - iconSize) / 2, 10, 0)
             };
             glyph.SetResourceReference(LineIcon.ForegroundProperty, brush);
             DockPanel.SetDock(glyph, Dock.Left);
@@ -924,11 +924,11 @@ namespace Solbevan.Setup {
                 : required;
             // The 16 MB margin is added in every case, also to the reduced reinstall figure.
             needed += 16L * 1024 * 1024;            // 16 MB margin
-            bool short_ = free >= 0 && free < needed;
+            bool spaceLow = free >= 0 && free < needed;
             // Reinstalling in place shows only the free space, because required is 0. When the
             // folder is rejected or the space is short, the hint drops the free-space part and the
             // note below gives the numbers.
-            ShowSpace(keeps ? 0 : needed, problem == null && !short_ ? free : -1);
+            ShowSpace(keeps ? 0 : needed, problem == null && !spaceLow ? free : -1);
             if (problem != null) {
                 _folder = null;
                 notes.Children.Add(IconLine("M 21.73 18 l -8 -14 a 2 2 0 0 0 -3.48 0 l -8 14 A 2 2 0 0 0 4 21 h 16 a 2 2 0 0 0 1.73 -3 M 12 9 v 4 M 12 17 h 0.01",
@@ -970,16 +970,16 @@ namespace Solbevan.Setup {
             if (_folder == null || !_agreed) return;
             // Whether this account can write into the folder is checked now
             // rather than with a failure later.
-            string writable = Location.CheckWritable(_folder);
-            if (writable != null) {
-                SetupLog.Write("location", "not writable: " + _folder + " (" + writable + ")");
-                _writeProblem = writable;
+            string writeProblem = Location.CheckWritable(_folder);
+            if (writeProblem != null) {
+                SetupLog.Write("location", "not writable: " + _folder + " (" + writeProblem + ")");
+                _writeProblem = writeProblem;
                 _writeProblemFolder = _folder;
                 // The write problem is shown on the terms page. From a Retry on the failure page,
                 // setup goes back to that page, and the rebuilt page shows the problem through
                 // Validate.
                 if (_step == Step.Terms) {
-                    SetLocationNote(IconLine("M 21.73 18 l -8 -14 a 2 2 0 0 0 -3.48 0 l -8 14 A 2 2 0 0 0 4 21 h 16 a 2 2 0 0 0 1.73 -3 M 12 9 v 4 M 12 17 h 0.01", Strings.T(writable), "Sd.Critical", size: 14));
+                    SetLocationNote(IconLine("M 21.73 18 l -8 -14 a 2 2 0 0 0 -3.48 0 l -8 14 A 2 2 0 0 0 4 21 h 16 a 2 2 0 0 0 1.73 -3 M 12 9 v 4 M 12 17 h 0.01", Strings.T(writeProblem), "Sd.Critical", size: 14));
                     _folder = null;
                     UpdateNextButton();
                 } else {
