@@ -245,8 +245,7 @@ namespace Solbevan.Setup {
             _finishNote.Content = note;
 
             var close = FooterButton("btn_close", true, Close);
-            // Index 3 is the Done step, the same as Step.Done.
-            ReplaceFooter(3, close);
+            ReplaceFooter((int)Step.Done, close);
             FocusLater(close);
         }
 
@@ -932,7 +931,7 @@ namespace Solbevan.Setup {
             if (problem != null) {
                 _folder = null;
                 notes.Children.Add(IconLine("M 21.73 18 l -8 -14 a 2 2 0 0 0 -3.48 0 l -8 14 A 2 2 0 0 0 4 21 h 16 a 2 2 0 0 0 1.73 -3 M 12 9 v 4 M 12 17 h 0.01",
-                    problem == "loc_too_long" ? Strings.F(problem, 150) : Strings.T(problem), "Sd.Critical", size: 14));
+                    problem == "loc_too_long" ? Strings.F(problem, Location.MaxLength) : Strings.T(problem), "Sd.Critical", size: 14));
             } else if (_writeProblem != null && SamePath(folder, _writeProblemFolder)) {
                 _folder = null;                     // not writable: blocked until it passes
                 notes.Children.Add(IconLine("M 21.73 18 l -8 -14 a 2 2 0 0 0 -3.48 0 l -8 14 A 2 2 0 0 0 4 21 h 16 a 2 2 0 0 0 1.73 -3 M 12 9 v 4 M 12 17 h 0.01", Strings.T(_writeProblem), "Sd.Critical", size: 14));
@@ -1357,8 +1356,8 @@ namespace Solbevan.Setup {
             // Earlier steps can only be revisited before the install starts. Any other click on a
             // step snaps the check mark back to the current step.
             if (!_installStarted && index < (int)_step) {
-                if (index == 0) { ShowWelcome(-1); return; }
-                if (index == 1) { ShowTerms(-1); return; }
+                if (index == (int)Step.Welcome) { ShowWelcome(-1); return; }
+                if (index == (int)Step.Terms) { ShowTerms(-1); return; }
             } else if (_current >= 0) {
                 // A click on a step that cannot be reached would leave its radio checked, so the
                 // current item is checked again.

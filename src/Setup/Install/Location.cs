@@ -10,7 +10,7 @@ namespace Solbevan.Setup.Install;
 /// </summary>
 internal static class Location
 {
-    /// <summary>The longest full path accepted; the window's loc_too_long message names the same number.</summary>
+    /// <summary>The longest full path accepted; the window's loc_too_long message names it.</summary>
     public const int MaxLength = 150;
 
     private static readonly char[] BadChars = MakeBadChars();
