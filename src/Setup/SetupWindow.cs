@@ -310,8 +310,8 @@ namespace Solbevan.Setup {
             using var stop = new CancellationTokenSource();
             EngineResult result;
             try {
-                // The estimator's snapshot is taken before the engine starts, presumably so that
-                // bytes already on disk are not counted as progress.
+                // The estimator's snapshot is taken before the engine starts, so that bytes already
+                // on disk are not counted as progress.
                 await Task.Run(() => estimator.Snapshot());
                 Task polling = Task.Run(() => Poll(estimator, stop.Token));
                 result = await engine.RunAsync(null);
@@ -321,7 +321,7 @@ namespace Solbevan.Setup {
                 try {
                     await polling;
                     var last = await Task.Run(() => estimator.Poll());
-                    Interlocked.Exchange(ref _polledBytes, last.Item1);
+                    Interlocked.Exchange(ref _polledBytes, last.Bytes);
                 } catch (Exception e) when (!(e is OutOfMemoryException)) {
                 }
             } catch (Exception e) {
@@ -360,8 +360,8 @@ namespace Solbevan.Setup {
             while (!stop.IsCancellationRequested) {
                 try {
                     var polled = estimator.Poll();
-                    Interlocked.Exchange(ref _polledBytes, polled.Item1);
-                    Volatile.Write(ref _polledPhase, (int)polled.Item2);
+                    Interlocked.Exchange(ref _polledBytes, polled.Bytes);
+                    Volatile.Write(ref _polledPhase, polled.Phase);
                 } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is SecurityException) {
                 }
                 // WaitOne returns true as soon as cancellation is requested, so the loop ends
@@ -1074,7 +1074,7 @@ namespace Solbevan.Setup {
             next.IsDefault = blocking == null;
             // When setup cannot go on, the focus goes to the window's close button, because Next
             // is disabled.
-            UIElement initialFocus = blocking == null ? (UIElement)next : _closeButton;
+            UIElement initialFocus = blocking == null ? next : _closeButton;
             RadioButton chip;
             // A chip picked by keyboard gets the focus back after the welcome page is rebuilt for
             // the new language.
