@@ -104,18 +104,18 @@ internal static class SettingsChrome
     /// canvas, both inside a grid that the outer root hosts.</summary>
     public static Frame NewFrame()
     {
-        var scaler = new Grid();
+        var rounded = new Grid();
 
         var shadow = new Border { CornerRadius = new(36), Width = 1440, Height = 900 };
         shadow.SetResourceReference(Border.BackgroundProperty, "Sd.Surface");
-        scaler.Children.Add(shadow);
+        rounded.Children.Add(shadow);
 
         // Surface canvas, clipped to its bounds.
-        var rounded = new Canvas { Width = 1440, Height = 900, ClipToBounds = true };
-        rounded.SetResourceReference(Panel.BackgroundProperty, "Sd.Surface");
-        scaler.Children.Add(rounded);
+        var surface = new Canvas { Width = 1440, Height = 900, ClipToBounds = true };
+        surface.SetResourceReference(Panel.BackgroundProperty, "Sd.Surface");
+        rounded.Children.Add(surface);
 
-        return new(new() { Children = { scaler } }, scaler, shadow, rounded);
+        return new(new() { Children = { rounded } }, rounded, shadow, surface);
     }
 
     /// <summary>Places <paramref name="element"/> in the surface at a left/top position (adopting it if not already a child).</summary>
